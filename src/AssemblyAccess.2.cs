@@ -1,4 +1,4 @@
-public static class AssemblyAccess
+public static partial class AssemblyAccess
 {
     /// <summary>
     /// Returns the assembly containing this class, whichever assembly calls it.

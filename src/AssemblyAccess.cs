@@ -1,6 +1,6 @@
 using System.Reflection;
 
-public static class AssemblyAccess
+public static partial class AssemblyAccess
 {
   /// <summary>
   /// Returns the assembly holding this helper, not the caller's assembly.

@@ -1,6 +1,6 @@
 using System;
 
-public static class DateTimeHasher
+public static partial class DateTimeHasher
 {
 	public static bool FirstFlag = false;
 	public static bool SecondFlag = false;
