@@ -84,7 +84,7 @@ public static class LoggerFactory
 
     public static void LogError(Exception exception, string message)
     {
-        GetLogger().LogError(message + " " + exception.Message);
+        GetLogger().LogError(message + " " + exception.GetType().Name + ": " + exception.Message);
     }
 
     public static void LogException(Exception exception, string message)

@@ -40,6 +40,11 @@ public static class ServerContext
         return _hasp;
     }
 
+    public static void SetHasp(object hasp)
+    {
+        _hasp = hasp;
+    }
+
     public static object GetGuardantHandle()
     {
         return _guardantHandle;

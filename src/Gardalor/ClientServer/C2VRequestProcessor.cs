@@ -50,7 +50,7 @@ namespace Gardalor.ClientServer
         {
             // The C2V is read from the key during validation, so it exists before data preparation
             // enqueues it.
-            _c2V = HaspLicense.CreateC2V();
+            _c2V = HaspLicense.GetKeyInfo();
             return null;
         }
     }

@@ -28,12 +28,25 @@ namespace Gardalor.ServerCore
         {
             ServerContext.Configure(settings);
             Directory.CreateDirectory(settings.DataFolder);
+            ReadLicenceKeys();
             var terminator = new AppTerminator();
             var server = new GardalorServer(settings.Port, new RequestDispatcher(terminator, new SettingsAuthorizator(settings)));
             terminator.Server = server;
             server.Start();
             LoggerFactory.GetLogger().LogInfo(string.Format("Server {0} listening on 127.0.0.1:{1}, state {2}", settings.ServerName, server.Port, ServerContext.GetState()));
             return server;
+        }
+
+        /// <summary>
+        /// Looks for a licence key; without one the server stays in the Licensing state.
+        /// </summary>
+        private static void ReadLicenceKeys()
+        {
+            if (HaspLicense.TryReadLicenseInfo().PrimaryId != 0)
+            {
+                ServerContext.SetHasp(HaspLicense.AcquireFeature());
+            }
+            ServerContext.SetState(ServerContext.IsLicensed() ? ServerStates.Working : ServerStates.Licensing);
         }
 
         private class AppTerminator : IAppTerminator

@@ -1,0 +1,6 @@
+namespace Gardalor.ClientServer
+{
+    public class C2VRequest : ServerRequest
+    {
+    }
+}
