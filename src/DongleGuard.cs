@@ -26,7 +26,7 @@ public class DongleGuard
     static DongleGuard()
     {
         mutex = null;
-        logger = ErrorLogger.GetIMcLogger();
+        logger = LoggerFactory.GetLogger();
     }
     #endregion
 
@@ -51,7 +51,7 @@ public class DongleGuard
 
         logger.LogInfo(string.Format("md5= {0}", MD5Helper.MD5HashFromFile(file.FullName)));
 
-        using (var md5File = new MemoryStream(ByteBufferHelper.ReadAllBytes(AppPaths.GetLoaderHashFilePath())))
+        using (var md5File = new MemoryStream(ByteValidator.ReadAll(AppPaths.GetLoaderHashFilePath())))
         using (var reader = new BinaryReader(md5File))
         {
             // The stored version is the first little-endian 32-bit value of the hash file.
@@ -76,7 +76,7 @@ public class DongleGuard
             return 0;
         }
 
-        using (var md5File = new MemoryStream(ByteBufferHelper.ReadAllBytes(AppPaths.GetLoaderHashFilePath())))
+        using (var md5File = new MemoryStream(ByteValidator.ReadAll(AppPaths.GetLoaderHashFilePath())))
         using (var reader = new BinaryReader(md5File))
         {
             var result = reader.ReadUInt32();
@@ -379,7 +379,7 @@ public class DongleGuard
             // pass silently and res keeps whatever GrdCrypt left in it.
             if (DateTimeHasher.IsInitialized)
             {
-                ErrorLogger.GetIMcLogger().LogInfo("CryptWithKey error " + k);
+                LoggerFactory.GetLogger().LogInfo("CryptWithKey error " + k);
             }
         }
     }

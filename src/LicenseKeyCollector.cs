@@ -37,7 +37,7 @@ internal class LicenseKeyCollector
 		List<uint> list = new List<uint>();
 		try
 		{
-			List<uint> ids = DongleGuard.FindDongleIds();
+			List<uint> ids = DongleGuard.GetDongleIds();
 			if (ids != null)
 			{
 				list.AddRange(ids);
@@ -78,7 +78,7 @@ internal class LicenseKeyCollector
 		{
 			// While the server is in the Licensing state no stored value is read, and 0 stands for
 			// "no active key".
-			activeId = ((ServerContext.GetState() != Gardalor.ServerStates.Licensing) ? DongleGuard.ReadStoredChecksum() : 0u);
+			activeId = ((ServerContext.GetState() != Gardalor.ServerStates.Licensing) ? DongleGuard.ReadStoredVersion() : 0u);
 		}
 		catch (Exception ex)
 		{
@@ -94,7 +94,7 @@ internal class LicenseKeyCollector
 		try
 		{
 			// Zero marks no key active here, since licences with PrimaryId 0 are never listed.
-			activeId = ((ServerContext.GetState() != Gardalor.ServerStates.Licensing) ? HaspLicense.ReadActiveId() : 0u);
+			activeId = ((ServerContext.GetState() != Gardalor.ServerStates.Licensing) ? HaspLicense.ReadStoredId() : 0u);
 		}
 		catch (Exception ex)
 		{

@@ -38,3 +38,17 @@ public static class Module
         return typeof(T) == typeof(string) ? (T)(object)string.Empty : default(T);
     }
 }
+
+// The same obfuscator's decoders for strings hidden inline: they decode nothing either.
+public static class McObfuscation
+{
+    public static string s(string hidden)
+    {
+        return string.Empty;
+    }
+
+    public static string t(string hidden)
+    {
+        return string.Empty;
+    }
+}

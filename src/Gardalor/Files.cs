@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Security.Cryptography;
 
 namespace Gardalor
 {
@@ -29,6 +32,22 @@ namespace Gardalor
         }
 
         /// <summary>
+        /// The loader's hash file: the stored version, then the vendor-code records.
+        /// </summary>
+        public static string GetLoaderHashFilePath()
+        {
+            return Path.Combine(GetDataFolder(), "loader.md5");
+        }
+
+        /// <summary>
+        /// The folder of the running program.
+        /// </summary>
+        public static string GetMyPath()
+        {
+            return AppContext.BaseDirectory;
+        }
+
+        /// <summary>
         /// The key image: a 24-byte header, then records of 312 bytes.
         /// </summary>
         public static string GetKeyImagePath()
@@ -47,6 +66,30 @@ namespace Gardalor
         public static byte[] ReadAll(string path)
         {
             return File.ReadAllBytes(path);
+        }
+    }
+
+    public static class ByteBufferHelper
+    {
+        private static readonly ConcurrentDictionary<string, object> _fileLocks = new ConcurrentDictionary<string, object>();
+
+        /// <summary>
+        /// Runs the action while no other thread of this process holds the same file's lock.
+        /// </summary>
+        public static void WithFileLock(string path, Action action)
+        {
+            lock (_fileLocks.GetOrAdd(Path.GetFullPath(path), _ => new object()))
+            {
+                action();
+            }
+        }
+    }
+
+    public static class MD5Helper
+    {
+        public static string MD5HashFromFile(string path)
+        {
+            return Convert.ToHexString(MD5.HashData(File.ReadAllBytes(path)));
         }
     }
 

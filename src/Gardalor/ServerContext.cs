@@ -49,4 +49,9 @@ public static class ServerContext
     {
         return _guardantHandle;
     }
+
+    public static void SetGuardantHandle(object handle)
+    {
+        _guardantHandle = handle;
+    }
 }

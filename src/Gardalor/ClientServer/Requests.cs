@@ -4,3 +4,10 @@ namespace Gardalor.ClientServer
     {
     }
 }
+
+namespace Gardalor.ClientServer
+{
+    public class AvailableLicenseKeysRequest : ServerRequest
+    {
+    }
+}

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
+using Gardalor.Config;
 using Gardalor.Monitoring;
 using Gardalor.Stubs;
 
@@ -30,7 +31,7 @@ namespace Gardalor.ServerCore
             Directory.CreateDirectory(settings.DataFolder);
             ReadLicenceKeys();
             var terminator = new AppTerminator();
-            var server = new GardalorServer(settings.Port, new RequestDispatcher(terminator, new SettingsAuthorizator(settings)));
+            var server = new GardalorServer(settings.Port, new RequestDispatcher(terminator, new SettingsAuthorizator(settings), new SettingsConfigReader(settings)));
             terminator.Server = server;
             server.Start();
             LoggerFactory.GetLogger().LogInfo(string.Format("Server {0} listening on 127.0.0.1:{1}, state {2}", settings.ServerName, server.Port, ServerContext.GetState()));
@@ -38,13 +39,22 @@ namespace Gardalor.ServerCore
         }
 
         /// <summary>
-        /// Looks for a licence key; without one the server stays in the Licensing state.
+        /// Looks for a HASP key, then a Guardant dongle; without one the server stays in the Licensing state.
         /// </summary>
         private static void ReadLicenceKeys()
         {
             if (HaspLicense.TryReadLicenseInfo().PrimaryId != 0)
             {
                 ServerContext.SetHasp(HaspLicense.AcquireFeature());
+            }
+            foreach (uint dongleId in DongleGuard.GetDongleIds())
+            {
+                Guardant.Handle handle = default(Guardant.Handle);
+                if (DongleGuard.TryOpenDongle(dongleId, ref handle))
+                {
+                    ServerContext.SetGuardantHandle(handle);
+                    break;
+                }
             }
             ServerContext.SetState(ServerContext.IsLicensed() ? ServerStates.Working : ServerStates.Licensing);
         }
