@@ -32,6 +32,14 @@ namespace Gardalor
         }
 
         /// <summary>
+        /// The licence file that a soft-key install writes.
+        /// </summary>
+        public static string GetPathToLicFile()
+        {
+            return Path.Combine(GetDataFolder(), "licence.lic");
+        }
+
+        /// <summary>
         /// The loader's hash file: the stored version, then the vendor-code records.
         /// </summary>
         public static string GetLoaderHashFilePath()
@@ -66,6 +74,22 @@ namespace Gardalor
         public static byte[] ReadAll(string path)
         {
             return File.ReadAllBytes(path);
+        }
+
+        /// <summary>
+        /// Keeps a copy of the licence file, if there is one, beside it as .bak.
+        /// </summary>
+        public static void BackupLicenceFiles(string path)
+        {
+            if (File.Exists(path))
+            {
+                File.Copy(path, path + ".bak", true);
+            }
+        }
+
+        public static void SavePackedUpdates(string path, byte[] data)
+        {
+            File.WriteAllBytes(path, data);
         }
     }
 

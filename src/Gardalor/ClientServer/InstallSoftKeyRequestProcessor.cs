@@ -66,7 +66,7 @@ namespace Gardalor.ClientServer
 				_infoLogger.LogInfo("Читается обновление лицензии размером байт: " + item.Length);
 				try
 				{
-					HaspLicense.LoadLicenceBytes(System.Text.Encoding.UTF8.GetString(item));
+					HaspLicense.ApplyUpdate(System.Text.Encoding.UTF8.GetString(item));
 				}
 				catch (Exception ex)
 				{
@@ -77,8 +77,8 @@ namespace Gardalor.ClientServer
 				}
 				_infoLogger.LogInfo("Конец цикла чтения обновлений лицензии из входного пакета");
 			}
-			this.keyId = HaspLicense.CreateMainSoftKeyLicFile().KeyId;
-			this.c1Buf = HaspLicense.CreateC1Bytes(this.keyId);
+			this.keyId = HaspLicense.ReadLicenseInfo().PrimaryId;
+			this.c1Buf = HaspLicense.ReadKeyData(this.keyId);
 			return null;
 		}
 		
@@ -87,7 +87,7 @@ namespace Gardalor.ClientServer
 			ulong result;
 			try
 			{
-				result = HaspLicense.CreateMainSoftKeyLicFile().UpdateCounter;
+				result = HaspLicense.ReadLicenseInfo().SecondaryId;
 			}
 			catch (Exception ex)
 			{
