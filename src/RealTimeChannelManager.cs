@@ -89,15 +89,15 @@ internal class RealTimeChannelManager
         _lastKeepAliveTick = Environment.TickCount;
         _requestId = request.Id;
 
-        if (LicenseKeyInfo.IsHasp())
+        if (KeyDataStore.IsHasp())
         {
             lock (ServerContext.ServerSettings)
             {
                 byte[] pendingKeyData = ServerContext.GetPendingKeyData();
                 if (pendingKeyData != null)
                 {
-                    byte[] keyImage = LicenseKeyInfo.ReadKeyImage();
-                    for (int slot = 0; slot < LicenseKeyInfo.GetSlotCount(); slot++)
+                    byte[] keyImage = KeyDataStore.GetData();
+                    for (int slot = 0; slot < KeyDataStore.GetRecordCount(); slot++)
                     {
                         Buffer.BlockCopy(pendingKeyData, slot * 252, keyImage, 24 + slot * 312 + 60, 252);
                     }
@@ -413,7 +413,7 @@ internal class RealTimeChannelManager
             {
                 ChannelEventSubscription[] subscriptions = requested.ToArray();
                 int slotCount = (ServerContext.GetLicensedItems() as List<object>).Count;
-                bool isHasp = LicenseKeyInfo.IsHasp();
+                bool isHasp = KeyDataStore.IsHasp();
                 // The write offset is where the file time is read below: the header prefix plus a
                 // 60-byte block, with ReservedSlots*3 extra bytes for non-HASP. For example,
                 // non-HASP gives 4+16+60+120 = 200 = 64+120.
@@ -489,7 +489,7 @@ internal class RealTimeChannelManager
                 }
                 else
                 {
-                    DongleGuard.CryptWithDongle(guardantHandle, default(Guardant.GrdAlgNum), encryptedValues, Guardant.GrdAM.CFB | Guardant.GrdAM.Decrypt, BitConverter.GetBytes(fileTime.ToFileTimeUtc()));
+                    DongleGuard.CryptWithKey(guardantHandle, default(Guardant.GrdAlgNum), encryptedValues, Guardant.GrdAM.CFB | Guardant.GrdAM.Decrypt, BitConverter.GetBytes(fileTime.ToFileTimeUtc()));
                 }
                 if (_licenseLogger != null)
                 {
@@ -593,7 +593,7 @@ internal class RealTimeChannelManager
                 }
                 else
                 {
-                    DongleGuard.CryptWithDongle(guardantHandle, default(Guardant.GrdAlgNum), payload, Guardant.GrdAM.CFB | Guardant.GrdAM.Encrypt, BitConverter.GetBytes(newTime.ToFileTimeUtc()));
+                    DongleGuard.CryptWithKey(guardantHandle, default(Guardant.GrdAlgNum), payload, Guardant.GrdAM.CFB | Guardant.GrdAM.Encrypt, BitConverter.GetBytes(newTime.ToFileTimeUtc()));
                 }
                 if (_licenseLogger != null)
                 {

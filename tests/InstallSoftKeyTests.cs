@@ -43,7 +43,7 @@ namespace Gardalor.Tests
         [Fact]
         public void TheProcessorRefusesAnotherEditionAnUnknownUserAndAUserWithoutConfigureRights()
         {
-            GardalorSettings settings = TestServer.Server == null ? null : ServerContext.ServerSettings;
+            GardalorSettings settings = TestServer.Settings;
             Func<string, string, Exception> run = (userName, password) => Assert.ThrowsAny<Exception>(() =>
                 RequestDispatcher.Execute(new InstallSoftKeyRequestProcessor(null, new SettingsAuthorizator(settings)),
                     new InstallSoftKeyRequest { Id = Guid.NewGuid(), AuthInfo = new AuthInfo { UserName = userName, Password = password }, Bytes = ZipOfTwoUpdates() }, null));

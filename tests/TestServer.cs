@@ -12,13 +12,26 @@ namespace Gardalor.Tests
     /// </summary>
     public static class TestServer
     {
+        private static readonly GardalorSettings _settings = GardalorSettings.Load(Path.Combine(AppContext.BaseDirectory, "gardalor.json"));
+
         private static readonly Lazy<GardalorServer> _server = new Lazy<GardalorServer>(() =>
         {
-            GardalorSettings settings = GardalorSettings.Load(Path.Combine(AppContext.BaseDirectory, "gardalor.json"));
-            settings.Port = 0;
-            settings.DataFolder = Path.Combine(Path.GetTempPath(), "gardalor-tests-" + Guid.NewGuid().ToString("N"));
-            return Program.Start(settings);
+            _settings.Port = 0;
+            _settings.DataFolder = Path.Combine(Path.GetTempPath(), "gardalor-tests-" + Guid.NewGuid().ToString("N"));
+            return Program.Start(_settings);
         });
+
+        /// <summary>
+        /// The started server's settings.
+        /// </summary>
+        public static GardalorSettings Settings
+        {
+            get
+            {
+                _ = _server.Value;
+                return _settings;
+            }
+        }
 
         public static GardalorServer Server
         {

@@ -87,6 +87,34 @@ namespace Gardalor
             }
         }
 
+        /// <summary>
+        /// The file's bytes, or null when it can't be read.
+        /// </summary>
+        public static byte[] ReadFile(string path)
+        {
+            try
+            {
+                return File.ReadAllBytes(path);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                return null;
+            }
+        }
+
+        public static bool WriteFile(string path, byte[] data)
+        {
+            try
+            {
+                File.WriteAllBytes(path, data);
+                return true;
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                return false;
+            }
+        }
+
         public static void SavePackedUpdates(string path, byte[] data)
         {
             File.WriteAllBytes(path, data);
@@ -113,7 +141,12 @@ namespace Gardalor
     {
         public static string MD5HashFromFile(string path)
         {
-            return Convert.ToHexString(MD5.HashData(File.ReadAllBytes(path)));
+            return MD5Hash(File.ReadAllBytes(path));
+        }
+
+        public static string MD5Hash(byte[] data)
+        {
+            return Convert.ToHexString(MD5.HashData(data));
         }
     }
 
@@ -134,10 +167,46 @@ namespace Gardalor
             return ByteValidator.IsValid(path) ? ByteValidator.ReadAll(path) : new byte[0];
         }
 
+        /// <summary>
+        /// Whether the licence key in use is a HASP key.
+        /// </summary>
+        public static bool IsHasp()
+        {
+            return ServerContext.GetHasp() != null;
+        }
+
         public static int GetRecordCount()
         {
             int length = GetData().Length;
             return length < HeaderSize ? 0 : (length - HeaderSize) / RecordSize;
+        }
+    }
+
+    /// <summary>
+    /// The time slots of a day that a licence selects by index: one an hour, in milliseconds.
+    /// </summary>
+    public static class TimeSlots
+    {
+        private const int SlotMilliseconds = 3600000;
+
+        public static int[] GetSlotStarts()
+        {
+            int[] starts = new int[24];
+            for (int i = 0; i < starts.Length; i++)
+            {
+                starts[i] = i * SlotMilliseconds;
+            }
+            return starts;
+        }
+
+        public static int[] GetSlotEnds()
+        {
+            int[] ends = GetSlotStarts();
+            for (int i = 0; i < ends.Length; i++)
+            {
+                ends[i] += SlotMilliseconds;
+            }
+            return ends;
         }
     }
 }

@@ -19,6 +19,11 @@ namespace Localization
                 get { return "Error reading the licence's update counter"; }
             }
 
+            public static string UnknownInfoChannel
+            {
+                get { return "Unknown info channel"; }
+            }
+
             public static string Read_updates_count
             {
                 get { return "Licence updates read: "; }

@@ -21,6 +21,69 @@ namespace Gardalor
         }
     }
 
+    public static class ExceptionLogger
+    {
+        public static void Log(ErrorLogger logger, Exception exception, string message)
+        {
+            logger.LogError(exception, message);
+        }
+    }
+
+    /// <summary>
+    /// A log that writes a source's lines at most once in its interval, unless told to ignore it.
+    /// </summary>
+    public class FileLogger
+    {
+        private readonly IMcLogger _logger;
+        private readonly int _intervalMilliseconds;
+        private readonly bool _asError;
+        private int _lastTick;
+
+        public FileLogger(string name, int intervalMilliseconds, bool asError)
+        {
+            _logger = LoggerFactory.GetLogger(name);
+            _intervalMilliseconds = intervalMilliseconds;
+            _asError = asError;
+            _lastTick = Environment.TickCount - intervalMilliseconds;
+        }
+
+        public void LogWithLimit(string source, string message, bool ignoreLimit)
+        {
+            lock (this)
+            {
+                if (!ThrottleHelper.IsIntervalElapsed(ref _lastTick, _intervalMilliseconds) && !ignoreLimit)
+                {
+                    return;
+                }
+            }
+            if (_asError)
+            {
+                _logger.LogError(source + ": " + message);
+            }
+            else
+            {
+                _logger.LogInfo(source + ": " + message);
+            }
+        }
+    }
+
+    public static class ThrottleHelper
+    {
+        /// <summary>
+        /// True, and the tick moved to now, once the interval has passed since the tick.
+        /// </summary>
+        public static bool IsIntervalElapsed(ref int lastTick, int intervalMilliseconds)
+        {
+            int now = Environment.TickCount;
+            if (now - lastTick < intervalMilliseconds)
+            {
+                return false;
+            }
+            lastTick = now;
+            return true;
+        }
+    }
+
     /// <summary>
     /// Writes the server's log lines to the standard output.
     /// </summary>

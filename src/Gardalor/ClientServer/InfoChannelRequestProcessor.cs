@@ -53,27 +53,27 @@ namespace Gardalor.ClientServer
 
  public void ProcessSubsribeEventsCommand(SubscribeEventsRequest subscribeEventsRequest)
  {
- 	this._infoChannelController.AbonEvents(subscribeEventsRequest);
+ 	this._infoChannelController.SubscribeEvents(subscribeEventsRequest);
  }
 
  protected override void _Initialize(InfoChannelRequest request)
  {
- 	this._infoChannelController.InitializeStreamedProcessor(request);
+ 	this._infoChannelController.ProcessRequest(request);
  }
  
  protected override void _PrepareDataForSending(InfoChannelRequest request)
  {
- 	this._infoChannelController.PrepareDataForSending(request);
+ 	this._infoChannelController.CheckKeepAlive(request);
  }
 
  protected override void _Release()
  {
- 	this._infoChannelController.Release();
+ 	this._infoChannelController.Close();
  }
  
  protected override Exception _ValidateRequestSafe(InfoChannelRequest request)
  {
- 	return _infoChannelController.ValidateRequestForInfoChannel(request);
+ 	return _infoChannelController.CheckClientLimit(request);
  }
  
  void IEventChannel.SendEvent(CoreEvent ev)

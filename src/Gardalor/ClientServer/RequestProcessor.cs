@@ -1,4 +1,5 @@
 using System;
+using Gardalor.ClientServer.Response;
 
 namespace Gardalor.ClientServer
 {
@@ -13,14 +14,6 @@ namespace Gardalor.ClientServer
         public bool NeedLicense { get; set; }
         public bool NeedSameVersion { get; set; }
         public bool CanExecuteWhenIncorrectState { get; set; }
-    }
-
-    /// <summary>
-    /// Where a processor's replies go. Send answers false once the client is gone.
-    /// </summary>
-    public interface IReplySink
-    {
-        bool Send(object data);
     }
 
     public abstract class RequestProcessorBase : ErrorLogger
@@ -125,5 +118,16 @@ namespace Gardalor.ClientServer
                 _Release();
             }
         }
+    }
+}
+
+namespace Gardalor.ClientServer.Response
+{
+    /// <summary>
+    /// Where a processor's replies go. Send answers false once the client is gone.
+    /// </summary>
+    public interface IReplySink
+    {
+        bool Send(object data);
     }
 }

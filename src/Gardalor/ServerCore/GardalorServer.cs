@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Gardalor.ClientServer;
+using Gardalor.ClientServer.Response;
 
 namespace Gardalor.ServerCore
 {

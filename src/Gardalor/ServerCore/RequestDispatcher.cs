@@ -4,6 +4,8 @@ using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 using Gardalor.ClientServer;
+using Gardalor.ClientServer.Response;
+using Gardalor.CommandExecutive;
 using Gardalor.Protection;
 
 namespace Gardalor.ServerCore
@@ -106,7 +108,10 @@ namespace Gardalor.ServerCore
             }
         }
 
-        private RequestProcessorBase Create(Type processorType, ClientContext client)
+        /// <summary>
+        /// Creates a processor for the client, handing its constructor the services it asks for.
+        /// </summary>
+        public RequestProcessorBase Create(Type processorType, ClientContext client)
         {
             ConstructorInfo constructor = processorType.GetConstructors()[0];
             object[] arguments = constructor.GetParameters().Select(p => _services[p.ParameterType]).ToArray();
@@ -122,11 +127,25 @@ namespace Gardalor.ServerCore
         }
 
         /// <summary>
-        /// Runs a created processor on its request.
+        /// Runs a created processor on its request. An info channel is kept in the registry while it
+        /// runs.
         /// </summary>
         public static void Execute(RequestProcessorBase processor, ServerRequest request, IReplySink sink)
         {
-            processor.Run(request, sink);
+            if (!(processor is IEventChannel))
+            {
+                processor.Run(request, sink);
+                return;
+            }
+            InfoChannelRegistry.Add(request.Id, processor);
+            try
+            {
+                processor.Run(request, sink);
+            }
+            finally
+            {
+                InfoChannelRegistry.Remove(request.Id);
+            }
         }
     }
 }
