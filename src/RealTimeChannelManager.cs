@@ -415,8 +415,8 @@ internal class RealTimeChannelManager
                 int slotCount = (ServerContext.GetLicensedItems() as List<object>).Count;
                 bool isHasp = KeyDataStore.IsHasp();
                 // The write offset is where the file time is read below: the header prefix plus a
-                // 60-byte block, with ReservedSlots*3 extra bytes for non-HASP. For example,
-                // non-HASP gives 4+16+60+120 = 200 = 64+120.
+                // 60-byte block, with ReservedSlots*3 extra bytes for non-HASP. HASP gives
+                // 8+16+60 = 84; non-HASP gives 4+60+120 = 184 = 64+120.
                 int writeOffset = isHasp ? 84 : 64 + 3 * ReservedSlots;
 
                 byte[] fileNameBytes = Convert.FromBase64String(KeyFileNameBase64);
@@ -441,11 +441,11 @@ internal class RealTimeChannelManager
                     if (isHasp)
                     {
                         reader.ReadUInt64();
+                        reader.ReadBytes(16);
                     }
                     else
                     {
                         reader.ReadUInt32();
-                        reader.ReadBytes(16);
                     }
 
                     // Queue and session are created before the drift and decryption checks. A
