@@ -163,8 +163,7 @@ namespace Gardalor
         /// </summary>
         public static byte[] GetData()
         {
-            string path = AppPaths.GetKeyImagePath();
-            return ByteValidator.IsValid(path) ? ByteValidator.ReadAll(path) : new byte[0];
+            return ByteValidator.ReadFile(AppPaths.GetKeyImagePath()) ?? new byte[0];
         }
 
         /// <summary>
