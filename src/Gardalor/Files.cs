@@ -176,8 +176,9 @@ namespace Gardalor
 
         public static int GetRecordCount()
         {
-            int length = GetData().Length;
-            return length < HeaderSize ? 0 : (length - HeaderSize) / RecordSize;
+            var file = new FileInfo(AppPaths.GetKeyImagePath());
+            long length = file.Exists ? file.Length : 0;
+            return length < HeaderSize ? 0 : (int)((length - HeaderSize) / RecordSize);
         }
     }
 
