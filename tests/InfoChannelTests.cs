@@ -106,12 +106,15 @@ namespace Gardalor.Tests
             var firstSink = new CollectingSink();
             var secondSink = new CollectingSink();
             Task first = Open("first", Guid.NewGuid(), firstSink);
+            // The second client opens once the first has passed its checks and sent a keep-alive.
+            CoreEvent keepAlive;
+            Assert.True(firstSink.Events.TryTake(out keepAlive, 3000));
+            Assert.IsType<KeepAliveEvent>(keepAlive.RawEvent);
             Task second = Open("second", Guid.NewGuid(), secondSink);
 
             CoreEvent notice;
             Assert.True(secondSink.Events.TryTake(out notice, 3000));
             Assert.Equal(1, Assert.IsType<ClientLimitExceededEvent>(notice.RawEvent).MaxClients);
-            CoreEvent keepAlive;
             Assert.True(firstSink.Events.TryTake(out keepAlive, 3000));
             Assert.IsType<KeepAliveEvent>(keepAlive.RawEvent);
             Close(firstSink, first);
