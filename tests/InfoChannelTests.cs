@@ -31,6 +31,16 @@ namespace Gardalor.Tests
                 Events.Add((CoreEvent)data);
                 return true;
             }
+
+            /// <summary>
+            /// The next event's content, which must come within 3 s and be of that type.
+            /// </summary>
+            public T Next<T>()
+            {
+                CoreEvent ev;
+                Assert.True(Events.TryTake(out ev, 3000));
+                return Assert.IsType<T>(ev.RawEvent);
+            }
         }
 
         private static readonly AuthInfo Admin = new AuthInfo { UserName = "admin", Password = "admin" };
@@ -93,9 +103,7 @@ namespace Gardalor.Tests
             var sink = new CollectingSink();
             Task run = Open("keep-alive", Guid.NewGuid(), sink);
 
-            CoreEvent first;
-            Assert.True(sink.Events.TryTake(out first, 3000));
-            Assert.IsType<KeepAliveEvent>(first.RawEvent);
+            sink.Next<KeepAliveEvent>();
             Close(sink, run);
         }
 
@@ -107,16 +115,11 @@ namespace Gardalor.Tests
             var secondSink = new CollectingSink();
             Task first = Open("first", Guid.NewGuid(), firstSink);
             // The second client opens once the first has passed its checks and sent a keep-alive.
-            CoreEvent keepAlive;
-            Assert.True(firstSink.Events.TryTake(out keepAlive, 3000));
-            Assert.IsType<KeepAliveEvent>(keepAlive.RawEvent);
+            firstSink.Next<KeepAliveEvent>();
             Task second = Open("second", Guid.NewGuid(), secondSink);
 
-            CoreEvent notice;
-            Assert.True(secondSink.Events.TryTake(out notice, 3000));
-            Assert.Equal(1, Assert.IsType<ClientLimitExceededEvent>(notice.RawEvent).MaxClients);
-            Assert.True(firstSink.Events.TryTake(out keepAlive, 3000));
-            Assert.IsType<KeepAliveEvent>(keepAlive.RawEvent);
+            Assert.Equal(1, secondSink.Next<ClientLimitExceededEvent>().MaxClients);
+            firstSink.Next<KeepAliveEvent>();
             Close(firstSink, first);
             Close(secondSink, second);
         }
