@@ -261,7 +261,7 @@ public static class HaspDongle {
     /// </summary>
     public static Hasp AcquireDongle() {
 
-        ulong deviceId = GetDeviceCredentials().DeviceId;
+        ulong deviceId = TryGetDeviceCredentials().DeviceId;
         if (deviceId == 0) {
             return null;
         }
@@ -303,6 +303,12 @@ public static class HaspDongle {
         }
         if (creatingNew) {
             return Login(deviceId);
+        }
+        // A handle this process did not create is dropped, so a later call waits afresh instead of
+        // treating another process's mutex as owned.
+        if (_dongleMutex != null) {
+            _dongleMutex.Dispose();
+            _dongleMutex = null;
         }
         logger.LogInfo(string.Format(Module.r<string>(1619732266u)));
         return null;

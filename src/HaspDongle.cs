@@ -282,7 +282,7 @@ public static class HaspDongle
     /// </summary>
     public static Aladdin.HASP.Hasp LoginToProtection()
     {
-        var sessionId = ReadLicense().PrimaryId;
+        var sessionId = GetLicenseIdsSafe().PrimaryId;
         if (sessionId == 0)
             return null;
         var secondaryId = ReadLicense().SecondaryId;
@@ -305,11 +305,13 @@ public static class HaspDongle
                     ThreadUtils.SleepSmart(1000);
                 }
             }
-
-            // Only the created flag from this construction decides whether login goes ahead. If
-            // another process holds a mutex of the same name, created is false and null is
-            // returned.
-            _mutex = new Mutex(false, Module.t<string>(1378738092u) + sessionId.ToString(), out created);
+            else
+            {
+                // On the first call only the created flag from this construction decides whether
+                // login goes ahead. If another process holds a mutex of the same name, created is
+                // false and null is returned.
+                _mutex = new Mutex(false, Module.t<string>(1378738092u) + sessionId.ToString(), out created);
+            }
         }
         catch (Exception)
         {
@@ -447,6 +449,12 @@ public static class HaspDongle
             }
         }
         else
-            return Test(hasp) ? hasp : OpenHasp(ReadLicense().PrimaryId);
+        {
+            if (Test(hasp))
+                return hasp;
+            // The dead session is logged out before its replacement is opened.
+            CloseHasp(hasp);
+            return OpenHasp(ReadLicense().PrimaryId);
+        }
     }
 }
