@@ -61,15 +61,16 @@ public class DongleLicense
 		}
 	}
 
-	public static void ReleaseHandle(Guardant.Handle h, bool closeHandle)
+	public static void ReleaseHandle(Guardant.Handle h, bool cleanup)
 	{
-		// Order matters: log out before closing the handle, then clean up the library.
+		// Order matters: log out before closing the handle. The library-wide cleanup runs only
+		// when the caller asks for it; the callers here pass false, so startup stays valid.
 		GrdApi.GrdLogout(h);
-		if (closeHandle)
+		GrdApi.GrdCloseHandle(h);
+		if (cleanup)
 		{
-			GrdApi.GrdCloseHandle(h);
+			GrdApi.GrdCleanup();
 		}
-		GrdApi.GrdCleanup();
 	}
 
 	public static bool TryOpenDongle(uint serial, ref Guardant.Handle handle)
@@ -116,6 +117,13 @@ public class DongleLicense
 		}
 		if (!createdNew)
 		{
+			// A handle this process did not create is dropped, so a later open waits afresh
+			// instead of counting another process's mutex as owned.
+			if (DongleLicense._dongleMutex != null)
+			{
+				DongleLicense._dongleMutex.Dispose();
+				DongleLicense._dongleMutex = null;
+			}
 			DongleLicense._logger.LogInfo(string.Format(Module.t<string>(2930344382U), Array.Empty<object>()));
 			return false;
 		}
@@ -134,8 +142,7 @@ public class DongleLicense
 		}
 		if (GrdApi.GrdSetAccessCodes(handle, DongleLicense.PublicCode, DongleLicense.ReadCode) != GrdE.OK)
 		{
-			// Failure paths release with closeHandle false, so the created handle itself stays
-			// open.
+			// Failure paths close the created handle and leave the library started.
 			DongleLicense.ReleaseHandle(handle, false);
 			return false;
 		}

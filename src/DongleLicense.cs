@@ -143,6 +143,13 @@ public class DongleLicense
         }
         if (!createdNew)
         {
+            // A handle this process did not create is dropped, so a later open waits afresh
+            // instead of counting another process's mutex as acquired.
+            if (dongleMutex != null)
+            {
+                dongleMutex.Dispose();
+                dongleMutex = null;
+            }
             logger.LogInfo(string.Format(Module.v<string>(4184251584u)));
             return false;
         }
@@ -173,7 +180,7 @@ public class DongleLicense
             ReleaseDongle(handle, false);
             return false;
         }
-        GrdE grdE = GrdApi.GrdFind(handle, GrdF.Next, out num, out FindInfo _);
+        GrdE grdE = GrdApi.GrdFind(handle, GrdF.First, out num, out FindInfo _);
         logger.LogInfo(string.Format(Module.u<string>(731609847u), num.ToString(Module.u<string>(2720825590u))));
         if (grdE != GrdE.OK)
         {
