@@ -252,6 +252,8 @@ internal class ClientSubscriptionManager
 			_actualChannelSubscriptions = new List<ChannelEventSubscription>();
 			ServerContext.ServerRealTimeSystemEventsChannel.UnsubscribeEvents(_systemEventsSubscriberId);
 			_closed = true;
+			// Subscribe checks _closed under this lock before it waits, so the event is done with.
+			_openedEvent.Dispose();
 		}
 	}
 
