@@ -7,8 +7,7 @@ public static partial class DateTimeHasher
 	public static int ComputeTickHash(DateTime value)
 	{
 		var ticks = value.Ticks;
-		var low = (int)ticks;
 		// XOR of high and low 32 bits; same as long.GetHashCode folding.
-		return (low ^ (int)((ticks >> 32)));
+		return (int)ticks ^ (int)(ticks >> 32);
 	}
 }

@@ -6,9 +6,9 @@ public static class TickHasher
 
 		public static bool IsEnabled;
 	
-	public static int GetTicksHash(DateTime a) {
-	    long e = a.Ticks;
+	public static int GetTicksHash(DateTime value) {
+	    long ticks = value.Ticks;
 	    // Folds high and low 32 bits together so both affect the hash.
-	    return (int)e ^ (int)(e >> 32);
+	    return (int)ticks ^ (int)(ticks >> 32);
 	}
 }
