@@ -51,7 +51,7 @@ namespace Gardalor.ClientServer
  	this.queueReader = _infoChannelController.EventQueue;
  }
 
- public void ProcessSubsribeEventsCommand(SubscribeEventsRequest subscribeEventsRequest)
+ public void ProcessSubscribeEventsCommand(SubscribeEventsRequest subscribeEventsRequest)
  {
  	this._infoChannelController.SubscribeEvents(subscribeEventsRequest);
  }
@@ -89,7 +89,7 @@ namespace Gardalor.ClientServer
  	}
  }
 
- public Guid ProcssorId
+ public Guid ProcessorId
 	{
   get;
 	}

@@ -18,10 +18,10 @@ namespace Gardalor.ClientServer
 
         protected override Exception _ValidateRequestSafe(SubscribeEventsRequest request)
         {
-            ClientProcessorEntry q1 = InfoChannelRegistry.GetInfoChannel(request.InfoChannelId);
-            if (q1 != null)
+            ClientProcessorEntry entry = InfoChannelRegistry.GetInfoChannel(request.InfoChannelId);
+            if (entry != null)
             {
-                _iChProcessor = (InfoChannelRequestProcessor)q1.GetIChProcessor();
+                _iChProcessor = (InfoChannelRequestProcessor)entry.GetIChProcessor();
                 if (_iChProcessor!=null)
                 {
                     return null;
@@ -32,7 +32,7 @@ namespace Gardalor.ClientServer
 
         protected override void ProcessRequestInternal(SubscribeEventsRequest request)
         {
-            _iChProcessor.ProcessSubsribeEventsCommand(request);
+            _iChProcessor.ProcessSubscribeEventsCommand(request);
         }
     }
 }
