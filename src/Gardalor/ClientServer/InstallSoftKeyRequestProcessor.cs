@@ -20,7 +20,7 @@ namespace Gardalor.ClientServer
 		private readonly IAuthorizator _authorizator;
 		private readonly IMcLogger _infoLogger = LoggerFactory.GetLogger("S01");
 		private ulong keyId;
-		private byte[] c1Buf;
+		private byte[] keyData;
 		
 		public InstallSoftKeyRequestProcessor(IAppTerminator appTerminator, IAuthorizator authorizator)
 		{
@@ -78,7 +78,7 @@ namespace Gardalor.ClientServer
 				_infoLogger.LogInfo("Конец цикла чтения обновлений лицензии из входного пакета");
 			}
 			this.keyId = HaspLicense.ReadLicenseInfo().PrimaryId;
-			this.c1Buf = HaspLicense.ReadKeyData(this.keyId);
+			this.keyData = HaspLicense.ReadKeyData(this.keyId);
 			return null;
 		}
 		
@@ -103,18 +103,18 @@ namespace Gardalor.ClientServer
 			try
 			{
                 List<ZipHelper.ZipItem> zippedItems = ZipHelper.UnzipItems(licenceBytes);
-				int counterString = 0;
+				int updateNumber = 0;
 				ZipHelper.ZipItem zipItem;
 				do
 				{
-					zipItem = zippedItems.Find((ZipHelper.ZipItem item) => item.Name.ToLowerInvariant() == counterString.ToString(CultureInfo.InvariantCulture));
+					zipItem = zippedItems.Find((ZipHelper.ZipItem item) => item.Name.ToLowerInvariant() == updateNumber.ToString(CultureInfo.InvariantCulture));
 					if (zipItem != null)
 					{
 						list.Add(zipItem.Data);
 					}
-					counterString++;
+					updateNumber++;
 				}
-				while (counterString < zippedItems.Count && zipItem != null);
+				while (updateNumber < zippedItems.Count && zipItem != null);
 			}
 			catch (Exception exception)
 			{
@@ -134,13 +134,13 @@ namespace Gardalor.ClientServer
 		{
 			try
 			{
-				byte[] data = new byte[8 + this.c1Buf.Length + 16];
+				byte[] data = new byte[8 + this.keyData.Length + 16];
 				using (MemoryStream memoryStream = new MemoryStream(data))
 				{
 					using (BinaryWriter binaryWriter = new BinaryWriter(memoryStream))
 					{
 						binaryWriter.Write(this.keyId);
-						binaryWriter.Write(this.c1Buf);
+						binaryWriter.Write(this.keyData);
 						binaryWriter.Write(GuidHelper.ZeroGuid(LicFileTypes.SoftKey).ToByteArray());
 					}
 				}
