@@ -12,17 +12,17 @@ internal class LicenseKeyCollector
 		if (sentinelIds.Any())
 		{
 			// The active id is read only when at least one key was found.
-			uint num = GetActiveSentinelId();
+			uint activeSentinelId = GetActiveSentinelId();
 			foreach (uint item in sentinelIds)
 			{
-				list.Add(new LicenseKeyInfo(LicenseKeyTypes.SentinelHaspSL, item.ToString(McObfuscation.s("\u0732c3ac3a2"), null), num == item, string.Empty));
+				list.Add(new LicenseKeyInfo(LicenseKeyTypes.SentinelHaspSL, item.ToString(McObfuscation.s("\u0732c3ac3a2"), null), activeSentinelId == item, string.Empty));
 			}
 		}
-		List<HaspLicense.LicenseInfo> list2 = GetGuardantLicenses();
-		if (list2.Any())
+		List<HaspLicense.LicenseInfo> guardantLicenses = GetGuardantLicenses();
+		if (guardantLicenses.Any())
 		{
 			ulong activeGuardantId = GetActiveGuardantId();
-			foreach (HaspLicense.LicenseInfo license in list2)
+			foreach (HaspLicense.LicenseInfo license in guardantLicenses)
 			{
 				// Guardant entries carry SecondaryId as the extra field; Sentinel entries pass an
 				// empty string.
