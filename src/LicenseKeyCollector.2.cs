@@ -18,21 +18,21 @@ internal class LicenseKeyCollector
 		{
 			// While the server is connecting this returns 0, so no HASP key is marked as the
 			// licensed one; a real serial of 0 would also never be marked.
-			uint num = GetConnectedHaspSerial();
+			uint connectedHaspSerial = GetConnectedHaspSerial();
 			foreach (uint current in source)
 			{
-				list.Add(new LicenseKeyInfo(LicenseKeyTypes.HASP, current.ToString(), num == current, string.Empty));
+				list.Add(new LicenseKeyInfo(LicenseKeyTypes.HASP, current.ToString(), connectedHaspSerial == current, string.Empty));
 			}
 		}
-		List<LicenseManager.LicenseIdentity> list2 = GetGuardantIdentities();
-		if (list2.Any())
+		List<LicenseManager.LicenseIdentity> identities = GetGuardantIdentities();
+		if (identities.Any())
 		{
 			// Also 0 while connecting or on failure; identities with ProductId 0 are dropped
 			// earlier, so 0 never marks a Guardant key.
-			ulong num2 = GetConnectedGuardantId();
-			foreach (LicenseManager.LicenseIdentity identity in list2)
+			ulong connectedGuardantId = GetConnectedGuardantId();
+			foreach (LicenseManager.LicenseIdentity identity in identities)
 			{
-				list.Add(new LicenseKeyInfo(LicenseKeyTypes.Guardant, identity.ProductId.ToString(), num2 == identity.ProductId, identity.Serial.ToString()));
+				list.Add(new LicenseKeyInfo(LicenseKeyTypes.Guardant, identity.ProductId.ToString(), connectedGuardantId == identity.ProductId, identity.Serial.ToString()));
 			}
 		}
 		return list;
@@ -43,10 +43,10 @@ internal class LicenseKeyCollector
 		List<uint> list = new List<uint>();
 		try
 		{
-			List<uint> list2 = DongleLicenseManager.EnumerateDongleIds();
-			if (list2 != null)
+			List<uint> ids = DongleLicenseManager.EnumerateDongleIds();
+			if (ids != null)
 			{
-				list.AddRange(list2);
+				list.AddRange(ids);
 			}
 		}
 		catch (Exception ex)

@@ -11,38 +11,32 @@ internal class LicenseKeyCollector
 {
 	public static List<LicenseKeyInfo> LoadLicenseKeys()
 	{
-		List<LicenseKeyInfo> list2 = new List<LicenseKeyInfo>();
+		List<LicenseKeyInfo> keys = new List<LicenseKeyInfo>();
 
-		List<uint> list = GetBuiltinKeyIds();
-		if (list.Any<uint>())
+		List<uint> builtinKeyIds = GetBuiltinKeyIds();
+		if (builtinKeyIds.Any<uint>())
 		{
 			// Read once, only when there are keys to mark. Zero means no key in use, so on a
 			// replica or after an error no entry is flagged current.
 			uint currentId = GetCurrentBuiltinKeyId();
-			foreach (uint keyId in list)
+			foreach (uint keyId in builtinKeyIds)
 			{
-				list2.Add(new LicenseKeyInfo(LicenseKeyTypes.KEY_TYPE_BUILTIN, keyId.ToString(Module.u<string>(1925078139u)), currentId == keyId, string.Empty));
+				keys.Add(new LicenseKeyInfo(LicenseKeyTypes.KEY_TYPE_BUILTIN, keyId.ToString(Module.u<string>(1925078139u)), currentId == keyId, string.Empty));
 			}
 		}
 
-		List<HaspLicense.LicenseInfo> list3 = GetHaspLicenses();
-		if (list3.Any<HaspLicense.LicenseInfo>())
+		List<HaspLicense.LicenseInfo> haspLicenses = GetHaspLicenses();
+		if (haspLicenses.Any<HaspLicense.LicenseInfo>())
 		{
 			ulong currentHaspId = GetCurrentHaspKeyId();
-			foreach (HaspLicense.LicenseInfo license in list3)
+			foreach (HaspLicense.LicenseInfo license in haspLicenses)
 			{
-				List<LicenseKeyInfo> list4 = list2;
-				LicenseKeyTypes keyType = LicenseKeyTypes.KEY_TYPE_DIGIT;
-				ulong value = license.KeyId;
-				// The parameter is named for hex, but the HASP id is written in decimal here.
-				string keyHex = value.ToString();
-				bool isCurrent = currentHaspId == license.KeyId;
-				value = license.SecondaryId;
-				list4.Add(new LicenseKeyInfo(keyType, keyHex, isCurrent, value.ToString()));
+				// The HASP id is written in decimal here.
+				keys.Add(new LicenseKeyInfo(LicenseKeyTypes.KEY_TYPE_DIGIT, license.KeyId.ToString(), currentHaspId == license.KeyId, license.SecondaryId.ToString()));
 			}
 		}
 
-		return list2;
+		return keys;
 	}
 
 	private static List<uint> GetBuiltinKeyIds()
@@ -50,10 +44,10 @@ internal class LicenseKeyCollector
 		List<uint> list = new List<uint>();
 		try
 		{
-			List<uint> list2 = DongleLicenseManager.GetDongleIds();
-			if (list2 != null)
+			List<uint> ids = DongleLicenseManager.GetDongleIds();
+			if (ids != null)
 			{
-				list.AddRange(list2);
+				list.AddRange(ids);
 			}
 		}
 		catch (Exception ex)
