@@ -9,30 +9,30 @@ internal class LicenseKeyLoader
 {
 	public static List<LicenseKeyInfo> LoadLicenseKeys()
 	{
-		uint num0 = 0u;
-		ulong num2 = 0uL;
+		uint activeAddress = 0u;
+		ulong activeFeatureId = 0uL;
 		List<LicenseKeyInfo> list = new List<LicenseKeyInfo>();
-		List<uint> list2 = GetDongleAddresses();
-		if (list2.Any())
+		List<uint> dongleAddresses = GetDongleAddresses();
+		if (dongleAddresses.Any())
 		{
 			// The active address is read only when at least one dongle is listed; otherwise no key
 			// needs marking.
-			num0 = GetActiveDongleAddress();
-			foreach (uint current in list2)
+			activeAddress = GetActiveDongleAddress();
+			foreach (uint current in dongleAddresses)
 			{
 				// A key is flagged active when its address equals the active one, which is 0 while
 				// stopped or after a failure.
-				list.Add(new LicenseKeyInfo(LicenseKeyTypes.Guardant, current.ToString(Module.s<string>(4199690459u)), num0 == current, string.Empty));
+				list.Add(new LicenseKeyInfo(LicenseKeyTypes.Guardant, current.ToString(Module.s<string>(4199690459u)), activeAddress == current, string.Empty));
 			}
 		}
-		List<LicenseDongle.LicenseIds> list3 = GetLicenseIds();
-		if (list3.Any())
+		List<LicenseDongle.LicenseIds> licenseIds = GetLicenseIds();
+		if (licenseIds.Any())
 		{
-			num2 = GetActiveFeatureId();
-			foreach (LicenseDongle.LicenseIds current2 in list3)
+			activeFeatureId = GetActiveFeatureId();
+			foreach (LicenseDongle.LicenseIds ids in licenseIds)
 			{
 				// Only HASP entries carry a key id; Guardant entries get an empty string.
-				list.Add(new LicenseKeyInfo(LicenseKeyTypes.Hasp, current2.FeatureId.ToString(), num2 == current2.FeatureId, current2.KeyId.ToString()));
+				list.Add(new LicenseKeyInfo(LicenseKeyTypes.Hasp, ids.FeatureId.ToString(), activeFeatureId == ids.FeatureId, ids.KeyId.ToString()));
 			}
 		}
 		return list;
@@ -42,11 +42,11 @@ internal class LicenseKeyLoader
 		List<uint> list = new List<uint>();
 		try
 		{
-			List<uint> list2 = DongleLicense.EnumerateDongleAddresses();
+			List<uint> addresses = DongleLicense.EnumerateDongleAddresses();
 			// A null enumeration is treated as no dongles rather than an error.
-			if (list2 != null)
+			if (addresses != null)
 			{
-				list.AddRange(list2);
+				list.AddRange(addresses);
 			}
 		}
 		catch (Exception e)
@@ -76,25 +76,25 @@ internal class LicenseKeyLoader
 	}
 	private static uint GetActiveDongleAddress()
 	{
-		uint num0 = 0u;
+		uint address = 0u;
 		try
 		{
 			// While stopped the active key is not read and 0 is returned.
 			if (ServerStateProvider.GetState() == ServerStates.Stopped)
 			{
-				num0 = 0u;
+				address = 0u;
 			}
 			else
 			{
-				num0 = DongleLicense.ReadEmbeddedVersion();
+				address = DongleLicense.ReadEmbeddedVersion();
 			}
 		}
 		catch (Exception e)
 		{
 			ErrorLogger.Log(e, Module.s<string>(279389419u));
-			num0 = 0u;
+			address = 0u;
 		}
-		return num0;
+		return address;
 	}
 	private static ulong GetActiveFeatureId()
 	{

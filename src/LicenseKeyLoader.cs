@@ -10,32 +10,32 @@ internal class LicenseKeyLoader
 {
 	public static List<Gardalor.ClientServer.LicenseInstall.LicenseKeyInfo> BuildLicenseKeys()
 	{
-		List<uint> list = null;
-		uint num = 0u;
-		ulong num2 = 0uL;
-		List<Gardalor.ClientServer.LicenseInstall.LicenseKeyInfo> list2 = new List<Gardalor.ClientServer.LicenseInstall.LicenseKeyInfo>();
-		list = GetDongleIds();
-		if (Enumerable.Any(list))
+		List<uint> dongleIds = null;
+		uint activeDongleId = 0u;
+		ulong activeLicenseId = 0uL;
+		List<Gardalor.ClientServer.LicenseInstall.LicenseKeyInfo> keys = new List<Gardalor.ClientServer.LicenseInstall.LicenseKeyInfo>();
+		dongleIds = GetDongleIds();
+		if (Enumerable.Any(dongleIds))
 		{
 			// Read only when dongles exist. A zero result means no key is active, so a dongle
 			// whose id is zero would never be marked active.
-			num = ReadDongleId();
-			foreach (uint current in list)
+			activeDongleId = ReadDongleId();
+			foreach (uint current in dongleIds)
 			{
-				list2.Add(new Gardalor.ClientServer.LicenseInstall.LicenseKeyInfo(Gardalor.ClientServer.LicenseInstall.LicenseKeyTypes.Dongle, current.ToString(), num == current, string.Empty));
+				keys.Add(new Gardalor.ClientServer.LicenseInstall.LicenseKeyInfo(Gardalor.ClientServer.LicenseInstall.LicenseKeyTypes.Dongle, current.ToString(), activeDongleId == current, string.Empty));
 			}
 		}
 		List<HaspLicenseManager.LicenseRecord> records = GetLicenseRecords();
 		if (Enumerable.Any(records))
 		{
 			// Compared with each record's LicenseId to decide which entry is active.
-			num2 = ReadActiveLicenseId();
-			foreach (HaspLicenseManager.LicenseRecord current2 in records)
+			activeLicenseId = ReadActiveLicenseId();
+			foreach (HaspLicenseManager.LicenseRecord record in records)
 			{
-				list2.Add(new Gardalor.ClientServer.LicenseInstall.LicenseKeyInfo(Gardalor.ClientServer.LicenseInstall.LicenseKeyTypes.Guardant, current2.LicenseId.ToString(), num2 == current2.LicenseId, current2.ActivationCode.ToString()));
+				keys.Add(new Gardalor.ClientServer.LicenseInstall.LicenseKeyInfo(Gardalor.ClientServer.LicenseInstall.LicenseKeyTypes.Guardant, record.LicenseId.ToString(), activeLicenseId == record.LicenseId, record.ActivationCode.ToString()));
 			}
 		}
-		return list2;
+		return keys;
 	}
 
 	private static List<uint> GetDongleIds()
