@@ -8,31 +8,31 @@ internal class LicenseKeyProvider
 {
 	public static List<LicenseKeyInfo> GetLicenseKeys()
 	{
-		List<LicenseKeyInfo> list2 = new List<LicenseKeyInfo>();
-		List<uint> list = GetNetDongleIds();
+		List<LicenseKeyInfo> keys = new List<LicenseKeyInfo>();
+		List<uint> netDongleIds = GetNetDongleIds();
 		// The selected ID is 0 on a client installation or when the read fails, so no net dongle
 		// is marked as selected in those cases.
-		uint num = GetSelectedNetDongleId();
-		if (list.Any())
+		uint selectedNetDongleId = GetSelectedNetDongleId();
+		if (netDongleIds.Any())
 		{
-			foreach (uint item in list)
+			foreach (uint item in netDongleIds)
 			{
-				list2.Add(new LicenseKeyInfo(LicenseKeyTypes.DotNetNet, item.ToString(), num == item, string.Empty));
+				keys.Add(new LicenseKeyInfo(LicenseKeyTypes.DotNetNet, item.ToString(), selectedNetDongleId == item, string.Empty));
 			}
 		}
 		// At most one entry comes back here, because the local key is read as a single record.
-		List<LicenseDongle.LicenseInfo> list3 = GetDotNetLicenses();
-		if (list3.Any())
+		List<LicenseDongle.LicenseInfo> dotNetLicenses = GetDotNetLicenses();
+		if (dotNetLicenses.Any())
 		{
 			// This is read only when a local license exists, which avoids a stored-key read that
 			// no entry would use.
-			ulong num8 = GetSelectedDotNetSerial();
-			foreach (LicenseDongle.LicenseInfo current in list3)
+			ulong selectedDotNetSerial = GetSelectedDotNetSerial();
+			foreach (LicenseDongle.LicenseInfo current in dotNetLicenses)
 			{
-				list2.Add(new LicenseKeyInfo(LicenseKeyTypes.DotNet, current.SerialNumber.ToString(), num8 == current.SerialNumber, current.AccessCode.ToString()));
+				keys.Add(new LicenseKeyInfo(LicenseKeyTypes.DotNet, current.SerialNumber.ToString(), selectedDotNetSerial == current.SerialNumber, current.AccessCode.ToString()));
 			}
 		}
-		return list2;
+		return keys;
 	}
 
 	private static List<uint> GetNetDongleIds()
@@ -40,15 +40,15 @@ internal class LicenseKeyProvider
 		List<uint> list = new List<uint>();
 		try
 		{
-			List<uint> list2 = LicenseGuard.EnumerateDongleIds();
-			if (list2 != null)
+			List<uint> ids = LicenseGuard.EnumerateDongleIds();
+			if (ids != null)
 			{
-				list.AddRange(list2);
+				list.AddRange(ids);
 			}
 		}
 		catch (Exception ex)
 		{
-			ErrorLogger._CaYNDj2DnbYMDMmEOxx6ht3VKyN(ex, "Ошибка в запросе лицензий Rus.Net");
+			ErrorLogger.LogException(ex, "Ошибка в запросе лицензий Rus.Net");
 		}
 		return list;
 	}
@@ -58,7 +58,7 @@ internal class LicenseKeyProvider
 		List<LicenseDongle.LicenseInfo> list = new List<LicenseDongle.LicenseInfo>();
 		try
 		{
-			LicenseDongle.LicenseInfo item = LicenseDongle._Is7mPJAyUxnNA5LZjasorPOtf9A();
+			LicenseDongle.LicenseInfo item = LicenseDongle.ReadLicenseInfo();
 			// A serial of 0 is treated as "no local key", so nothing is listed for it.
 			if (item.SerialNumber != 0)
 			{
@@ -67,32 +67,32 @@ internal class LicenseKeyProvider
 		}
 		catch (Exception ex)
 		{
-			ErrorLogger._CaYNDj2DnbYMDMmEOxx6ht3VKyN(ex, "Ошибка в запросе лицензий Rus.DotNet");
+			ErrorLogger.LogException(ex, "Ошибка в запросе лицензий Rus.DotNet");
 		}
 		return list;
 	}
 
 	private static uint GetSelectedNetDongleId()
 	{
-		uint num = default(uint);
+		uint dongleId = default(uint);
 		try
 		{
-			if (_XsM5yUzolhOSgoi8tmominuThGH._DJQig3sWc2RCzXrkLTJXzxIz12g() == ServerStates.Client)
+			if (ServerContext.GetState() == ServerStates.Client)
 			{
-				num = 0u;
+				dongleId = 0u;
 			}
 			else
 			{
-				num = LicenseGuard.ReadEmbeddedSignature();
+				dongleId = LicenseGuard.ReadEmbeddedSignature();
 			}
 		}
 		catch (Exception ex)
 		{
-			ErrorLogger._CaYNDj2DnbYMDMmEOxx6ht3VKyN(ex, "Ошибка в запросе лицензий Rus.Net");
+			ErrorLogger.LogException(ex, "Ошибка в запросе лицензий Rus.Net");
 			// On failure this resets to 0 so that a partial read cannot mark a dongle as selected.
-			num = 0u;
+			dongleId = 0u;
 		}
-		return num;
+		return dongleId;
 	}
 
 	private static ulong GetSelectedDotNetSerial()
@@ -100,7 +100,7 @@ internal class LicenseKeyProvider
 		ulong result = default(ulong);
 		try
 		{
-			if (_XsM5yUzolhOSgoi8tmominuThGH._DJQig3sWc2RCzXrkLTJXzxIz12g() == ServerStates.Client)
+			if (ServerContext.GetState() == ServerStates.Client)
 			{
 				result = 0uL;
 			}
@@ -111,7 +111,7 @@ internal class LicenseKeyProvider
 		}
 		catch (Exception ex)
 		{
-			ErrorLogger._CaYNDj2DnbYMDMmEOxx6ht3VKyN(ex, "Ошибка в запросе лицензий Rus.DotNet");
+			ErrorLogger.LogException(ex, "Ошибка в запросе лицензий Rus.DotNet");
 			result = 0uL;
 		}
 		return result;
