@@ -14,11 +14,11 @@ internal class LicenseKeyCollector
 		List<uint> dongleIds = GetDongleKeys();
 		// The customer number is read only when a dongle id was found; 0 then marks no key as
 		// current.
-		uint costumerNumber = (dongleIds.Any() ? GetDongleCustomerNumber() : 0u);
+		uint customerNumber = (dongleIds.Any() ? GetDongleCustomerNumber() : 0u);
 		List<LicenseInstall.LicenseKeyInfo> keys = new List<LicenseInstall.LicenseKeyInfo>();
 		foreach (uint dongleId in dongleIds)
 		{
-			keys.Add(new LicenseInstall.LicenseKeyInfo(LicenseInstall.LicenseKeyTypes.StandardSoftwareKey, dongleId.ToString(@"D7"), costumerNumber == dongleId, string.Empty));
+			keys.Add(new LicenseInstall.LicenseKeyInfo(LicenseInstall.LicenseKeyTypes.StandardSoftwareKey, dongleId.ToString(@"D7"), customerNumber == dongleId, string.Empty));
 		}
 		List<HaspLicense.KeyPair> haspKeys = GetHaspKeys();
 		if (haspKeys.Any())

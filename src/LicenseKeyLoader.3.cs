@@ -19,8 +19,8 @@ internal class LicenseKeyLoader
             // While the server state is Running this id is 0, so no Guardant entry is marked as in
             // use; a read failure also gives 0.
             uint currentGuardantId = GetCurrentGuardantKey();
-            foreach (uint num in guardantIds)
-                result.Add(new LicenseKeyInfo(LicenseKeyTypes.Guardant, num.ToString("D10"), currentGuardantId == num, string.Empty));
+            foreach (uint id in guardantIds)
+                result.Add(new LicenseKeyInfo(LicenseKeyTypes.Guardant, id.ToString("D10"), currentGuardantId == id, string.Empty));
         }
         List<HaspDongle.LicenseIds> list = GetHaspLicenseIds();
         if (list.Any())

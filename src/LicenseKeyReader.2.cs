@@ -14,44 +14,26 @@ internal class LicenseKeyReader
   {
     List<LicenseKeyInfo> licenseKeys = new List<LicenseKeyInfo>();
     List<uint> defaultSignKeys = GetDefaultSignKeys();
-    if (Enumerable.Any<uint>((IEnumerable<uint>) defaultSignKeys))
+    if (Enumerable.Any<uint>(defaultSignKeys))
     {
       // Read once and only when keys exist. A stopped server gives 0, so no key is marked as in
       // use.
       uint dogSn = GetDogSn();
-      List<uint>.Enumerator enumerator = defaultSignKeys.GetEnumerator();
-      try
+      foreach (uint current in defaultSignKeys)
       {
-        while (enumerator.MoveNext())
-        {
-          uint current = enumerator.Current;
-          // Sign keys carry no secret, so the last field is an empty string.
-          licenseKeys.Add(new LicenseKeyInfo(LicenseKeyTypes.SN, current.ToString(), dogSn == current, string.Empty));
-        }
-      }
-      finally
-      {
-        enumerator.Dispose();
+        // Sign keys carry no secret, so the last field is an empty string.
+        licenseKeys.Add(new LicenseKeyInfo(LicenseKeyTypes.SN, current.ToString(), dogSn == current, string.Empty));
       }
     }
     List<HaspDongle.DeviceCredentials> mcoKeyNumsList = GetMcoKeyNums();
-    if (Enumerable.Any<HaspDongle.DeviceCredentials>((IEnumerable<HaspDongle.DeviceCredentials>) mcoKeyNumsList))
+    if (Enumerable.Any<HaspDongle.DeviceCredentials>(mcoKeyNumsList))
     {
       // Compared against DeviceId to mark the dongle in use; 0 on a stopped server or a failed
       // read.
       ulong dogMcoSn = GetDogMcoSn();
-      List<HaspDongle.DeviceCredentials>.Enumerator enumerator = mcoKeyNumsList.GetEnumerator();
-      try
+      foreach (HaspDongle.DeviceCredentials current in mcoKeyNumsList)
       {
-        while (enumerator.MoveNext())
-        {
-          HaspDongle.DeviceCredentials current = enumerator.Current;
-          licenseKeys.Add(new LicenseKeyInfo(LicenseKeyTypes.ComServer, current.DeviceId.ToString(), dogMcoSn == current.DeviceId, current.SecretKey.ToString()));
-        }
-      }
-      finally
-      {
-        enumerator.Dispose();
+        licenseKeys.Add(new LicenseKeyInfo(LicenseKeyTypes.ComServer, current.DeviceId.ToString(), dogMcoSn == current.DeviceId, current.SecretKey.ToString()));
       }
     }
     return licenseKeys;
@@ -62,70 +44,70 @@ internal class LicenseKeyReader
   /// </summary>
   private static List<uint> GetDefaultSignKeys()
   {
-    List<uint> uintList = new List<uint>();
+    List<uint> serials = new List<uint>();
     try
     {
       List<uint> collection = LicenseGuard.EnumerateDeviceSerials();
       if (collection != null)
-        uintList.AddRange((IEnumerable<uint>) collection);
+        serials.AddRange(collection);
     }
     catch (Exception ex)
     {
       ErrorLogger.LogException(ex, "GetDefaultSignKeys");
     }
-    return uintList;
+    return serials;
   }
 
   private static List<HaspDongle.DeviceCredentials> GetMcoKeyNums()
   {
-    List<HaspDongle.DeviceCredentials> l = new List<HaspDongle.DeviceCredentials>();
+    List<HaspDongle.DeviceCredentials> credentials = new List<HaspDongle.DeviceCredentials>();
     try
     {
       HaspDongle.DeviceCredentials keyNums = HaspDongle.TryGetDeviceCredentials();
       // A DeviceId of 0 is taken as no dongle found, so at most one entry is returned.
       if (keyNums.DeviceId != 0UL)
-        l.Add(keyNums);
+        credentials.Add(keyNums);
     }
     catch (Exception ex)
     {
       ErrorLogger.LogException(ex, "GetMcoKeyNums");
     }
-    return l;
+    return credentials;
   }
 
   private static uint GetDogSn()
   {
-    uint num;
+    uint dogSn;
     try
     {
       if (ServerStateProvider.GetState() != ServerStates.Stopped)
-        num = LicenseGuard.ReadFileVersion();
+        dogSn = LicenseGuard.ReadFileVersion();
       else
-        num = 0U;
+        dogSn = 0U;
     }
     catch (Exception ex)
     {
       ErrorLogger.LogException(ex, "GetDogSn");
-      num = 0U;
+      dogSn = 0U;
     }
-    return num;
+    return dogSn;
   }
 
   private static ulong GetDogMcoSn()
   {
-    ulong num;
+    ulong dogMcoSn;
     try
     {
       if (ServerStateProvider.GetState() != ServerStates.Stopped)
-        num = HaspDongle.ReadEmbeddedValue();
+        dogMcoSn = HaspDongle.ReadEmbeddedValue();
       else
-        num = 0UL;
+        dogMcoSn = 0UL;
     }
     catch (Exception ex)
     {
       ErrorLogger.LogException(ex, "GetDogMcoSn");
-      num = 0UL;
+      dogMcoSn = 0UL;
     }
-    return num;
+    return dogMcoSn;
   }
 }

@@ -63,33 +63,33 @@ internal class LicenseKeyReader {
     }
 
     private static uint GetCurrentDongleVersion() {
-        uint num;
+        uint version;
         try {
             // While connected to the server, zero is returned so that local dongles are not marked
             // as in use.
             if (ServerConnection.GetState() == ServerStates.ssConnected) {
                 return 0;
             }
-            num = DongleGuard.ReadStoredVersion();
+            version = DongleGuard.ReadStoredVersion();
         } catch (Exception exception) {
             ErrorLogger.Log(exception, Module.u<string>(3437084292u));
-            num = 0;
+            version = 0;
         }
-        return num;
+        return version;
     }
 
     private static ulong GetCurrentCounter() {
-        ulong num;
+        ulong counter;
         try {
             // While connected, zero is returned, which never equals a listed key's FirstPart.
             if (ServerConnection.GetState() == ServerStates.ssConnected) {
                 return 0L;
             }
-            num = HaspLicenseManager.ReadStoredCounter();
+            counter = HaspLicenseManager.ReadStoredCounter();
         } catch (Exception exception) {
             ErrorLogger.Log(exception, Module.u<string>(396969893u));
-            num = 0L;
+            counter = 0L;
         }
-        return num;
+        return counter;
     }
 }
